@@ -128,7 +128,7 @@ namespace ElvoNia.AgentCleanupTool
             PrintHelpLine("IxvaLor.exe /run=MsiApi,Registry /detect /verbose");
             PrintHelpLine("Runs a detection using MsiApi and Registry with verbose output");
             PrintHelpLine();
-            PrintHelpLine("IxvaLor.exe /cleanup /skip=JobFolder,AV /quiet");
+            PrintHelpLine("IxvaLor.exe /cleanup /skip=Job,AV /quiet");
             PrintHelpLine("Runs a cleanup skipping Job Folders and AV items with minimal output");
             PrintHelpLine();
             PrintHelpLine("IxvaLor.exe /cleanup /timeout=60");

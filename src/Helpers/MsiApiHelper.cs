@@ -378,9 +378,19 @@ namespace ElvoNia.AgentCleanupTool.Helpers
         }
 
         /// <summary>
+        /// Gets the installer's state of the product.
+        /// </summary>
+        /// <param name="productCode">The product code.</param>
+        /// <returns></returns>
+        internal static NativeMethods.INSTALLSTATE GetProductState(MsiGuid productCode)
+        {
+            return NativeMethods.MsiQueryProductState(productCode.ToStringBuilder());
+        }
+
+        /// <summary>
         /// Contains MSI API Native Methods
         /// </summary>
-        private class NativeMethods
+        internal class NativeMethods
         {
             #region Windows Native Methods
 
