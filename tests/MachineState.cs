@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 
@@ -48,6 +49,7 @@ namespace IxvaLor.Tests
             Environment.SetEnvironmentVariable("IXVALOR_MSI_STORE", StorePath);
             Environment.SetEnvironmentVariable("ProgramFiles", Path.Combine(Root, "ProgramFiles"));
             Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Root, "ProgramData"));
+            Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(Root, "Windows"));
         }
 
         /// <summary>
@@ -87,6 +89,66 @@ namespace IxvaLor.Tests
                 $"PackageName=agent-{agent.AgentVersion}.msi",
             }.Concat(features.Select(f => "Feature=" + f)).Concat(components.Select(c => "Component=" + c)));
             return cachedMsi;
+        }
+
+        /// <summary>
+        /// Sets up two items for each step besides the products, and one foreign item that must stay.
+        /// </summary>
+        internal static void AddLeftovers()
+        {
+            foreach (string folder in AgentCleanupInfo.AgentFolders.Concat(AgentCleanupInfo.JobFolders).Select(Environment.ExpandEnvironmentVariables))
+            {
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "agent.dat"), "data");
+            }
+
+            foreach (string file in AgentCleanupInfo.SecurityCatalogFiles.Concat(AgentCleanupInfo.EtlFiles).Concat(AgentCleanupInfo.Files)
+                                                    .Select(Environment.ExpandEnvironmentVariables))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.WriteAllText(file, "data");
+            }
+
+            string catalog = AgentCleanupInfo.WinsockCatalogKeys[1];
+            SetValue(Registry.LocalMachine, catalog + @"\000000000001", "LibraryPath", @"%SystemRoot%\system32\NLAapi.dll");
+            SetValue(Registry.LocalMachine, catalog + @"\000000000002", "LibraryPath", Path.Combine("%ProgramFiles%", "Qualavo", "feAgent", "nsp.dll"));
+            SetValue(Registry.LocalMachine, catalog + @"\000000000003", "LibraryPath", Path.Combine("%ProgramFiles%", "ElvoNia", "xAgent", "nsp.dll"));
+            foreach (string clsid in AgentCleanupInfo.ComClsids)
+            {
+                SetValue(Registry.ClassesRoot, @"CLSID\" + clsid + @"\InprocServer32", string.Empty, "agent.dll");
+            }
+
+            foreach (string service in AgentCleanupInfo.Services)
+            {
+                SetValue(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Services\" + service, "Start", 2);
+            }
+
+            SetValue(Registry.LocalMachine, AgentCleanupInfo.StartupRunKeys[0], "OtherTool", "other.exe");
+            foreach (string value in AgentCleanupInfo.StartupValues)
+            {
+                SetValue(Registry.LocalMachine, AgentCleanupInfo.StartupRunKeys[0], value, value + ".exe");
+            }
+
+            foreach (string key in AgentCleanupInfo.MalwareProtectionKeys.Concat(AgentCleanupInfo.RegistryKeys))
+            {
+                SetValue(Registry.LocalMachine, key, "Version", "3.1.0");
+            }
+        }
+
+        /// <summary>
+        /// Starts the agent's processes: copies of sleep under the agent's process names.
+        /// </summary>
+        internal static List<Process> StartProcesses()
+        {
+            var processes = new List<Process>();
+            foreach (string name in AgentCleanupInfo.Processes)
+            {
+                string program = Path.Combine(Root, name);
+                File.Copy("/bin/sleep", program, true);
+                processes.Add(Process.Start(new ProcessStartInfo(program, "300") { UseShellExecute = false }));
+            }
+
+            return processes;
         }
 
         internal static MsiGuid Component(AgentVersionInfo agent, int number)

@@ -54,6 +54,14 @@ namespace ElvoNia.AgentCleanupTool.Base
         }
 
         /// <summary>
+        /// Gets the file name of the product's MSI (its PackageName).
+        /// </summary>
+        internal string GetPackageName(MsiGuid productCode)
+        {
+            return this.GetProductInfo(productCode, "PackageName");
+        }
+
+        /// <summary>
         /// Reads the agent's products, their features, components, cached MSI files and the
         /// products of their upgrade codes.
         /// </summary>
