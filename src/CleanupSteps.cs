@@ -132,7 +132,7 @@ using System.Threading;
             remove();
             if (!this.rebootNeeded)
             {
-                Logging.LogWriteLine("Removed " + description);
+                Logging.LogWriteLine((this.options.ActionToDo == ToolOptions.ToolAction.StopService ? "Stopped " : "Removed ") + description);
                 this.Raise(ToolResults.ItemsRemoved);
             }
 
