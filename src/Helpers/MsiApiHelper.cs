@@ -30,10 +30,10 @@ namespace ElvoNia.AgentCleanupTool.Helpers
 
             // The product code is passed as a StringBuilder because the imported signatures
             // declare every string parameter as a StringBuilder.
-            StringBuilder sbPackagePath = productCode.ToStringBuilder();
+            StringBuilder sbProductCode = productCode.ToStringBuilder();
             StringBuilder sbAttribute = new StringBuilder("InstallLocation");
 
-            int ret = NativeMethods.MsiGetProductInfo(sbPackagePath, sbAttribute, sb, ref bufferSize);
+            int ret = NativeMethods.MsiGetProductInfo(sbProductCode, sbAttribute, sb, ref bufferSize);
 
             // An unknown product also gives a nonzero status. Callers therefore get an exception,
             // never an empty string, when the product is not registered.
@@ -103,8 +103,7 @@ namespace ElvoNia.AgentCleanupTool.Helpers
 
             const int MAX_GUID_CHARS = 39;
             var componentCode = new StringBuilder(MAX_GUID_CHARS);
-            const uint CurrentComponentIndex = 0;
-            uint componentIndex = CurrentComponentIndex;
+            uint componentIndex = 0;
             var returnDictionary = new Dictionary<MsiGuid, List<MsiGuid>>();
 
             // componentCode holds the current component and is also the input to MsiEnumClients.
@@ -129,8 +128,7 @@ namespace ElvoNia.AgentCleanupTool.Helpers
 
                 // Each component gets a fresh product buffer, and its client index restarts at 0.
                 var productCode = new StringBuilder(MAX_GUID_CHARS);
-                const uint CurrentProductIndex = 0;
-                uint dwIndex = CurrentProductIndex;
+                uint dwIndex = 0;
 
                 ret = NativeMethods.MsiEnumClients(componentCode, dwIndex++, productCode);
 
@@ -268,8 +266,7 @@ namespace ElvoNia.AgentCleanupTool.Helpers
             const int MAX_GUID_CHARS = 39;
             var productCode = new StringBuilder(MAX_GUID_CHARS);
 
-            const uint CurrentIndex = 0;
-            uint dwIndex = CurrentIndex;
+            uint dwIndex = 0;
             var productCodesGuids = new List<MsiGuid>();
 
             // The reserved argument must be 0. The index starts at 0 and is post-incremented on
@@ -362,10 +359,10 @@ namespace ElvoNia.AgentCleanupTool.Helpers
             uint bufferSize = 1024;
             var sb = new StringBuilder((int)bufferSize);
 
-            StringBuilder sbPackagePath = productCode.ToStringBuilder();
+            StringBuilder sbProductCode = productCode.ToStringBuilder();
             StringBuilder sbAttribute = new StringBuilder(attribute);
 
-            int ret = NativeMethods.MsiGetProductInfo(sbPackagePath, sbAttribute, sb, ref bufferSize);
+            int ret = NativeMethods.MsiGetProductInfo(sbProductCode, sbAttribute, sb, ref bufferSize);
 
             if (ret != 0)
             {
@@ -415,8 +412,8 @@ namespace ElvoNia.AgentCleanupTool.Helpers
             /// <summary>
             /// Configures an installed product.
             /// </summary>
-            /// <param name="packagePath">
-            /// The path to the product MSI file.
+            /// <param name="productCode">
+            /// The product code of the product to configure.
             /// </param>
             /// <param name="installLevel">
             /// The install level to be set for the product. Can be the directly specified integer numerical value or one of the values listed in Remarks.
@@ -433,7 +430,7 @@ namespace ElvoNia.AgentCleanupTool.Helpers
             /// </remarks>
             [DllImport("msi.dll", CharSet = CharSet.Unicode)]
             internal static extern int MsiConfigureProduct(
-                [MarshalAs(UnmanagedType.LPWStr)] StringBuilder packagePath,
+                [MarshalAs(UnmanagedType.LPWStr)] StringBuilder productCode,
                 int installLevel,
                 INSTALLSTATE installState);
 
