@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 
 namespace ElvoNia.AgentCleanupTool.Helpers
 {
@@ -22,9 +20,9 @@ namespace ElvoNia.AgentCleanupTool.Helpers
             return MsiApiHelper.GetProductState(productCode) == MsiApiHelper.NativeMethods.INSTALLSTATE.Advertised;
         }
 
-        internal override Base.MsiHelperBase.MsiDetectionResults DetectMsiInfo()
+        internal override MsiDetectionResults DetectMsiInfo()
         {
-            Base.MsiHelperBase.MsiDetectionResults returnResults = new ElvoNia.AgentCleanupTool.Base.MsiHelperBase.MsiDetectionResults();
+            MsiDetectionResults returnResults = new MsiDetectionResults();
             Logging.LogWriteLine("Loading all installed products...", LogOutputLevels.Verbose );
             // The product-to-component map is loaded once, before the loop, and each agent version
             // then looks up its product code in it.

@@ -168,16 +168,16 @@ namespace ElvoNia.AgentCleanupTool.Helpers
         internal sealed override List<string> GetFeaturesForProductCode(MsiGuid productCode)
         {
             // Get wow6432 or 64-bit OS version
-            string[] featureGuids = RegistryHelper.EnumHKCRValues(@"Installer\Features\" + productCode.ToRegistry());
+            string[] featureNames = RegistryHelper.EnumHKCRValues(@"Installer\Features\" + productCode.ToRegistry());
             // A missing key yields null, not an empty list, so callers must handle null.
-            if (featureGuids == null)
+            if (featureNames == null)
             {
                 // Skip this, no valid values
                 return null;
             }
 
             // Convert to more familiar generic List
-            return new List<string>(featureGuids);
+            return new List<string>(featureNames);
         }
 
         /// <summary>
