@@ -6,7 +6,7 @@ namespace ElvoNia.AgentCleanupTool
     using System.IO;
     using System.Linq;
     using System.Runtime.InteropServices;
-using System.Threading;
+    using System.Threading;
 
     using ElvoNia.AgentCleanupTool.Base;
     using ElvoNia.AgentCleanupTool.Helpers;
